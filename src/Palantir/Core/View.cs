@@ -507,6 +507,7 @@ namespace Palantir.Core
 		private IEnumerator DeactivateAndRestore()
 		{
 			Player viewer = _viewer!;
+			_isTransitioning = true;
 
 			ZDO? targetZdo = GetTargetZDO();
 			if (targetZdo != null)
@@ -546,6 +547,7 @@ namespace Palantir.Core
 
 			if (_nview != null && _nview.IsValid()) _nview.GetZDO().Set("Palantir_Active", false);
 			_viewer = null;
+			_isTransitioning = false;
 
 			yield return new WaitForSecondsRealtime(0.2f);
 

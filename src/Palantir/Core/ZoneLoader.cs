@@ -14,13 +14,13 @@ namespace Palantir.Core
         private const string RPC_PrepareZone = "Palantir_PrepareZone";
         private const string RPC_ZoneReady = "Palantir_ZoneReady";
 
-        private static bool _registered;
+        private static ZRoutedRpc? _registered;
         private static bool _zoneReady;
 
         public static void Register()
         {
-            if (_registered) return;
-            _registered = true;
+            if (_registered == ZRoutedRpc.instance) return;
+            _registered = ZRoutedRpc.instance;
             ZRoutedRpc.instance.Register<Vector3>(RPC_PrepareZone, RPC_Server_PrepareZone);
             ZRoutedRpc.instance.Register<bool>(RPC_ZoneReady, RPC_Client_ZoneReady);
         }
