@@ -69,6 +69,8 @@ namespace UnityEngine
 
         public void SetActive(bool value) => activeSelf = value;
 
+        public static GameObject Find(string name) => Engine.s_sceneObjects.FirstOrDefault(go => go.name == name && go.activeInHierarchy);
+
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type componentType)
