@@ -15,7 +15,7 @@ public static class ZDOExtraData
 {
     public enum ConnectionType
     {
-        None, Portal, SyncTransform, Spawned
+        None, Portal
     }
 }
 

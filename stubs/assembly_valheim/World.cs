@@ -25,7 +25,7 @@ public class ZoneSystem : MonoBehaviour
 {
     public enum SpawnMode
     {
-        Full, Client, Ghost
+        Full, Ghost
     }
 
     public class ZoneData

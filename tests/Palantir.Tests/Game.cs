@@ -53,6 +53,14 @@ namespace Palantir.Tests
             return sphere.GetHoverText();
         }
 
+        public static (GameObject, GameObject) PlacePair()
+        {
+            GameObject first = Place(0f, 30f, 0f);
+            GameObject second = Place(300f, 40f, 0f);
+            Pair(first, second);
+            return (first, second);
+        }
+
         public static void Pair(GameObject first, GameObject second)
         {
             Hover(first);

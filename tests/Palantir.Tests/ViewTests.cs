@@ -12,9 +12,7 @@ namespace Palantir.Tests
         public void PairingKeyLinksBothStonesAndCopiesCameraPoints()
         {
             Game.Load();
-            GameObject a = Game.Place(0f, 30f, 0f);
-            GameObject b = Game.Place(300f, 40f, 0f);
-            Game.Pair(a, b);
+            (GameObject a, GameObject b) = Game.PlacePair();
 
             Assert.Equal(Game.Zdo(b).m_uid, Connection.GetPairedPalantir(Game.Zdo(a).m_uid));
             Assert.Equal(Game.Zdo(a).m_uid, Connection.GetPairedPalantir(Game.Zdo(b).m_uid));
@@ -28,9 +26,7 @@ namespace Palantir.Tests
         {
             Player player = Game.Load();
             player.transform.position = new Vector3(5f, 30f, 0f);
-            GameObject a = Game.Place(0f, 30f, 0f);
-            GameObject b = Game.Place(300f, 40f, 0f);
-            Game.Pair(a, b);
+            (GameObject a, GameObject b) = Game.PlacePair();
             Config.MaxUsageTime.Value = 2f;
             Game.Log.GetStringBuilder().Clear();
 
@@ -87,9 +83,7 @@ namespace Palantir.Tests
         public void RemovingAStoneClearsBothLinks()
         {
             Game.Load();
-            GameObject a = Game.Place(0f, 30f, 0f);
-            GameObject b = Game.Place(300f, 40f, 0f);
-            Game.Pair(a, b);
+            (GameObject a, GameObject b) = Game.PlacePair();
 
             ZNetScene.instance.Destroy(b);
             Assert.False(Connection.IsPaired(Game.Zdo(a).m_uid));
