@@ -55,11 +55,12 @@ while ((line = Console.ReadLine()) != null)
                 Console.WriteLine($"  effect {se.name}: health per tick {stats?.m_healthPerTick:F2}, stamina drain {stats?.m_staminaDrainPerSec:F2}, ttl {se.m_ttl:F1}");
             }
             GameObject? screen = GameObject.Find("Palantir_Media");
-            if (screen != null && screen.GetComponent<CanvasGroup>().alpha > 0f)
+            float alpha = screen == null ? 0f : screen.GetComponent<CanvasGroup>().alpha;
+            if (alpha > 0f)
             {
-                Texture? shown = screen.GetComponentsInChildren<UnityEngine.UI.RawImage>()[0].texture;
+                Texture? shown = screen!.GetComponentsInChildren<UnityEngine.UI.RawImage>()[0].texture;
                 string video = screen.GetComponent<UnityEngine.Video.VideoPlayer>().isPlaying ? ", video playing" : "";
-                Console.WriteLine($"  transition screen: alpha {screen.GetComponent<CanvasGroup>().alpha:F2}, " + (shown == null ? "black" : $"picture {shown.width}x{shown.height}") + video);
+                Console.WriteLine($"  transition screen: alpha {alpha:F2}, " + (shown == null ? "black" : $"picture {shown.width}x{shown.height}") + video);
             }
             for (int i = 0; i < stones.Count; i++)
             {

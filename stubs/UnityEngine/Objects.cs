@@ -50,7 +50,6 @@ namespace UnityEngine
         internal readonly List<Component> m_components = new List<Component>();
         internal bool m_asset;
         internal bool m_keep;
-        internal bool m_destroyed;
 
         public int layer;
         public bool activeSelf { get; private set; } = true;
@@ -130,12 +129,11 @@ namespace UnityEngine
 
         internal void DestroyTree()
         {
-            if (m_destroyed) return;
-            m_destroyed = true;
+            // A scene object is live while it is listed; destroying it unlists it.
+            if (!Engine.s_sceneObjects.Remove(this)) return;
             foreach (Transform child in transform.m_children.ToList()) child.gameObject.DestroyTree();
             foreach (MonoBehaviour behaviour in m_components.OfType<MonoBehaviour>()) Engine.Sleep(behaviour);
             transform.SetParent(null, false);
-            Engine.s_sceneObjects.Remove(this);
         }
     }
 

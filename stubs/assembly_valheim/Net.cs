@@ -165,19 +165,10 @@ public class ZNetScene : MonoBehaviour
         UnityEngine.Object.Destroy(go);
     }
 
-    public static bool InActiveArea(Vector2i zone, Vector2i refCenterZone)
-    {
-        int area = ZoneSystem.instance.m_activeArea;
-        return Math.Abs(zone.x - refCenterZone.x) <= area && Math.Abs(zone.y - refCenterZone.y) <= area;
-    }
+    public static bool InActiveArea(Vector2i zone, Vector2i refCenterZone) => ZoneSystem.instance.InActiveArea(zone, refCenterZone);
 
-    public static bool OutsideActiveArea(Vector3 point, Vector3 refCenter)
-    {
-        Vector2i zone = ZoneSystem.GetZone(point);
-        Vector2i center = ZoneSystem.GetZone(refCenter);
-        int area = ZoneSystem.instance.m_activeArea;
-        return Math.Abs(zone.x - center.x) > area || Math.Abs(zone.y - center.y) > area;
-    }
+    public static bool OutsideActiveArea(Vector3 point, Vector3 refCenter) =>
+        !ZoneSystem.instance.InActiveArea(ZoneSystem.GetZone(point), ZoneSystem.GetZone(refCenter));
 }
 
 public class ZNetPeer
@@ -188,7 +179,6 @@ public class ZNetPeer
 public class ZNet : MonoBehaviour
 {
     private static bool s_startServer;
-    private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private bool m_isServer;
     public Vector3 m_referencePosition;
     public float m_periodicSendTimer;
@@ -215,7 +205,11 @@ public class ZNet : MonoBehaviour
     public bool IsServer() => m_isServer;
     public Vector3 GetReferencePosition() => m_referencePosition;
     public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
-    public void OnNewConnection(ZNetPeer peer) => m_peers.Add(peer);
+
+    // The stand-in keeps no connections: plugins patch in what they send to a new peer.
+    public void OnNewConnection(ZNetPeer peer)
+    {
+    }
 }
 
 public class RoutedRPCData

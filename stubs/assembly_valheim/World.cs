@@ -87,9 +87,12 @@ public class ZoneSystem : MonoBehaviour
     public bool IsActiveAreaLoaded()
     {
         Vector2i center = GetZone(ZNet.instance.GetReferencePosition());
-        return m_zones.Keys.Count(z => Math.Abs(z.x - center.x) <= m_activeArea && Math.Abs(z.y - center.y) <= m_activeArea)
-            == ((2 * m_activeArea) + 1) * ((2 * m_activeArea) + 1);
+        return m_zones.Keys.Count(z => InActiveArea(z, center)) == ((2 * m_activeArea) + 1) * ((2 * m_activeArea) + 1);
     }
+
+    // The square of zones out to m_activeArea around center; ZNetScene's area checks share it.
+    internal bool InActiveArea(Vector2i zone, Vector2i center) =>
+        Math.Abs(zone.x - center.x) <= m_activeArea && Math.Abs(zone.y - center.y) <= m_activeArea;
 }
 
 public class MessageHud
