@@ -28,7 +28,7 @@ namespace UnityEngine
             return (T)(Object)copy;
         }
 
-        public static void Destroy(Object obj) => ((GameObject)obj).DestroyTree();
+        public static void Destroy(Object obj) => (obj as GameObject)?.DestroyTree();
 
         public static void DontDestroyOnLoad(Object target) => ((GameObject)target).m_keep = true;
     }

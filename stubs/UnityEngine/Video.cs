@@ -1,5 +1,5 @@
-// Stand-in for Unity's video module (UnityEngine.Video). No video is decoded: Prepare hands on a
-// blank frame texture at once.
+// Stand-in for Unity's video module (UnityEngine.Video). No video is decoded: preparation completes
+// on the next frame and hands on a blank frame texture.
 namespace UnityEngine.Video
 {
     public enum VideoRenderMode
@@ -12,7 +12,7 @@ namespace UnityEngine.Video
         None, AudioSource, Direct, APIOnly
     }
 
-    public class VideoPlayer : Component
+    public class VideoPlayer : MonoBehaviour
     {
         public delegate void EventHandler(VideoPlayer source);
 
@@ -24,9 +24,14 @@ namespace UnityEngine.Video
         public VideoAudioOutputMode audioOutputMode;
         public Texture texture { get; private set; }
         public bool isPlaying { get; private set; }
+        private bool _preparing;
 
-        public void Prepare()
+        public void Prepare() => _preparing = true;
+
+        private void Update()
         {
+            if (!_preparing) return;
+            _preparing = false;
             texture = new Texture2D(1, 1);
             prepareCompleted?.Invoke(this);
         }
@@ -35,6 +40,7 @@ namespace UnityEngine.Video
 
         public void Stop()
         {
+            _preparing = false;
             isPlaying = false;
             texture = null;
         }

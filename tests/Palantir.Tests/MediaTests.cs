@@ -7,6 +7,7 @@ using Palantir.Core;
 using Palantir.Registration;
 using UnityEngine;
 using UnityEngine.UI;
+using UnityEngine.Video;
 using Xunit;
 
 namespace Palantir.Tests
@@ -76,6 +77,26 @@ namespace Palantir.Tests
             Config.TransitionMediaType.Value = "Image";
             Assert.Equal((8, 8), Shown());
             File.Delete(Path.Combine(ImageFolder, "one.png"));
+        }
+
+        [Fact]
+        public void AVideoPlaysOnceReadyButNotWhenTheScreenIsResetBefore()
+        {
+            Game.Load();
+            string clip = Path.Combine(Game.ConfigPath, "WelriDor", "Palantir", "Video", "clip.mp4");
+            File.WriteAllText(clip, "");
+            Config.TransitionMediaType.Value = "Video";
+
+            Shown();
+            VideoPlayer video = GameObject.Find("Palantir_Media").GetComponent<VideoPlayer>();
+            Engine.Step(0.05f);
+            Assert.True(video.isPlaying);
+            Shown();
+            Media.Reset();
+            Engine.Step(0.05f);
+            Assert.False(video.isPlaying);
+            Config.TransitionMediaType.Value = "Image";
+            File.Delete(clip);
         }
     }
 }

@@ -565,7 +565,12 @@ namespace Palantir.Core
                 }
 
                 // The 2x2 size is a placeholder; LoadImage resizes the texture to the file's
-                // dimensions.
+                // dimensions. The previous picture's texture is released first.
+                if (_image.texture is Texture2D old)
+                {
+                    UnityEngine.Object.Destroy(old);
+                }
+
                 Texture2D tex = new Texture2D(2, 2);
                 _loadImageMethod.Invoke(null, new object[] { tex, File.ReadAllBytes(chosen) });
                 _image.texture = tex;
@@ -575,7 +580,8 @@ namespace Palantir.Core
 
         private static void StopMedia()
         {
-            if (_video != null && _video.isPlaying)
+            // Stop also cancels a preparation still under way, so it never starts playing later.
+            if (_video != null)
             {
                 _video.Stop();
             }
