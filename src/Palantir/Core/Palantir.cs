@@ -119,8 +119,7 @@ namespace Palantir.Core
 
         public static bool IsPaired(ZDOID palantirId)
         {
-            ZDOID paired = GetPairedPalantir(palantirId);
-            return paired != ZDOID.None;
+            return GetPairedPalantir(palantirId) != ZDOID.None;
         }
 
         public static Vector3 GetCameraPosition(ZDOID palantirId)

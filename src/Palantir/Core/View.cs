@@ -297,8 +297,7 @@ namespace Palantir.Core
 			if (_viewer != null) return;
 
 			// Block while already in use
-			ZNetView? selfNView = _nview;
-			if (selfNView != null && selfNView.IsValid() && selfNView.GetZDO().GetBool("Palantir_Active", false))
+			if (_nview != null && _nview.IsValid() && _nview.GetZDO().GetBool("Palantir_Active", false))
 			{
 				ApplyRejection(player, "This Palantir is already in use!");
 				return;
@@ -352,8 +351,7 @@ namespace Palantir.Core
 			// Knockback status effect
 			string effectName = Palantir.Registration.Config.KnockbackStatusEffect?.Value ?? "";
 			if (!string.IsNullOrEmpty(effectName)) {
-				int hash = effectName.GetStableHashCode();
-				StatusEffect? se = ObjectDB.instance?.GetStatusEffect(hash);
+				StatusEffect? se = ObjectDB.instance?.GetStatusEffect(effectName.GetStableHashCode());
 				if (se != null) {
 					player.GetSEMan().AddStatusEffect(se, true);
 				} else {
