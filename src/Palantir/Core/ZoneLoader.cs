@@ -63,12 +63,12 @@ namespace Palantir.Core
         /// </summary>
         public static void AddPreserveZone(Vector3 pos)
         {
-            Vector2i now = ZoneSystem.GetZone(pos);
-            ForcedZones.Add(now);
-            ForcedZones.Add(new Vector2i(now.x - 1, now.y));
-            ForcedZones.Add(new Vector2i(now.x + 1, now.y));
-            ForcedZones.Add(new Vector2i(now.x, now.y - 1));
-            ForcedZones.Add(new Vector2i(now.x, now.y + 1));
+            Vector2i zone = ZoneSystem.GetZone(pos);
+            ForcedZones.Add(zone);
+            ForcedZones.Add(new Vector2i(zone.x - 1, zone.y));
+            ForcedZones.Add(new Vector2i(zone.x + 1, zone.y));
+            ForcedZones.Add(new Vector2i(zone.x, zone.y - 1));
+            ForcedZones.Add(new Vector2i(zone.x, zone.y + 1));
         }
 
         public static void Clear()
